@@ -11,7 +11,7 @@ namespace StaffWhirls
         public Character Owner;
         public ItemDrop.ItemData Item;
         public HitData.DamageTypes Damage;
-        private ZNetView _view; private float _age, _wait, _fade;
+        private ZNetView _view; private float _age, _next, _fade;
         private void Start()
         {
             _view = GetComponent<ZNetView>();
@@ -20,7 +20,7 @@ namespace StaffWhirls
         private void Update()
         {
             if (_view == null || !_view.IsOwner()) return; _age += Time.deltaTime;
-            if (_age <= Plugin.StormLife && (_wait -= Time.deltaTime) <= 0f) { _wait += Plugin.StormInterval; Plugin.StormPulse(Owner, Item, Damage, transform.position); }
+            if (_age < Plugin.StormLife && _age >= _next) { _next += Plugin.StormInterval; Plugin.StormPulse(Owner, Item, Damage, transform.position); }
             if (_age >= Plugin.StormLife + _fade) ZNetScene.instance.Destroy(gameObject);
         }
     }

@@ -213,14 +213,20 @@ namespace UnityEngine
             method?.Invoke(c, BindingFlags.DoNotWrapExceptions, null, null, null);
         }
 
-        /// <summary>Awake runs once, when a component first becomes active in the hierarchy.</summary>
+        /// <summary>
+        /// Awake runs once, when a component first becomes active in the hierarchy; a particle system set to
+        /// play on awake starts playing then.
+        /// </summary>
         internal static void Wake(GameObject go)
         {
-            foreach (var b in go.GetComponentsInChildren<MonoBehaviour>())
-                if (!b.Awoken && b != null && b.gameObject.activeInHierarchy)
+            foreach (var c in go.GetComponentsInChildren<Component>())
+                if (!c.Awoken && c != null && c.gameObject.activeInHierarchy && (c is MonoBehaviour || c is ParticleSystem))
                 {
-                    b.Awoken = true;
-                    Send(b, "Awake");
+                    c.Awoken = true;
+                    if (c is ParticleSystem system && system.main.playOnAwake)
+                        system.Play();
+                    else if (c is MonoBehaviour)
+                        Send(c, "Awake");
                 }
         }
 
