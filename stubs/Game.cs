@@ -126,7 +126,6 @@ public class HitData
     public HitType m_hitType;
     private Character m_attacker;
     public void SetAttacker(Character attacker) => m_attacker = attacker;
-    public Character GetAttacker() => m_attacker;
 }
 
 public class EffectList
@@ -403,7 +402,6 @@ public class ZDO
     public long m_owner = s_sessionID;
     public Vector3 m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Vector3 GetPosition() => m_position;
     public bool IsOwner() => m_owner == s_sessionID;
 }
 

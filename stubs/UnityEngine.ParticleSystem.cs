@@ -80,7 +80,6 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime = 10f, rateOverDistance;
             private Burst[] _bursts = new Burst[0];
             public EmissionModule() { enabled = true; }
-            public int burstCount => _bursts.Length;
             public void SetBursts(Burst[] bursts) => _bursts = (Burst[])bursts.Clone();
         }
 

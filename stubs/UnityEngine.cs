@@ -108,7 +108,6 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
         public Transform parent => Parent;
-        public int childCount => Children.Count;
         public void SetSiblingIndex(int index)
         {
             Parent.Children.Remove(this);
