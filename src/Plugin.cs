@@ -529,7 +529,7 @@ namespace StaffWhirls
                 if (!Spin(__instance))
                     return;
                 // Keep the game's own multi-cast and skill reductions.
-                var baseCost = weapon.m_shared.m_attack.m_attackEitr;
+                var baseCost = __instance.m_attackEitr;
                 var cost = SpinCost(weapon);
                 __result = baseCost > 0f ? __result * cost / baseCost :
                     cost * (1f - 0.33f * character.GetSkillFactor(weapon.m_shared.m_skillType));

@@ -310,10 +310,10 @@ public class Attack
             DoAreaAttack();
         return true;
     }
-    /// <summary>The weapon's primary Eitr, less 33% at full skill.</summary>
+    /// <summary>This attack's own Eitr, less 33% at full skill.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetAttackEitr(Character character, ItemDrop.ItemData weapon) =>
-        weapon.m_shared.m_attack.m_attackEitr * (1f - 0.33f * character.GetSkillFactor(weapon.m_shared.m_skillType));
+        m_attackEitr * (1f - 0.33f * character.GetSkillFactor(weapon.m_shared.m_skillType));
     /// <summary>Hits every enemy within the attack's range with the weapon's damage.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoAreaAttack()

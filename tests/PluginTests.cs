@@ -187,7 +187,7 @@ public sealed class PluginTests : IDisposable
         UnityEngine.Object.DestroyImmediate(Host.Manager);
         Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(Aoe), "Setup")).Owners);
         Assert.True(Host.Cast(_player, "StaffFireball"));
-        Assert.Equal(1000f - 20f * (1f - 0.33f * 0.2f), _player.m_eitr, 3);
+        Assert.Equal(1000f - 46f * (1f - 0.33f * 0.2f), _player.m_eitr, 3);
         Host.Run(1f);
         Assert.Empty(Live("StaffWhirls_"));
         Assert.Equal(5000f, _near.m_health);
