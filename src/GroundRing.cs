@@ -26,7 +26,7 @@ namespace StaffWhirls
             // keeps it from sinking into the surface.
             var go = new GameObject("reach_ring"); go.transform.SetParent(transform, false); go.transform.position = Surface(transform.position) + Vector3.up*.05f; go.transform.rotation = Quaternion.Euler(-90f,0,0);
             _line = go.AddComponent<LineRenderer>(); _line.sharedMaterial = Material; _line.useWorldSpace = false; _line.loop = true; _line.alignment = LineAlignment.TransformZ; _line.widthMultiplier = .08f; _line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; _line.receiveShadows = false;
-            _line.positionCount = 72; for (int i=0;i<72;i++){ float a=i*Mathf.PI*2f/72f; _line.SetPosition(i,new Vector3(Mathf.Cos(a)*6.75f,Mathf.Sin(a)*6.75f,0)); }
+            _line.positionCount = 72; for (int i=0;i<72;i++){ float a=i*Mathf.PI*2f/72f; _line.SetPosition(i,new Vector3(Mathf.Cos(a)*Plugin.Radius,Mathf.Sin(a)*Plugin.Radius,0)); }
             UpdateColor();
         }
         private void Update() { _age += Time.deltaTime; UpdateColor(); }

@@ -1284,8 +1284,8 @@ namespace StaffWhirls
                 var main = plane.main;
                 main.startSizeMultiplier *= 0.3f;
             }
-            var burst = CopyPart(Find(scene, "fx_redlightning_burst"),
-                "fx_redlightning_burst", root.transform, true);
+            var burst = CopyPart(Find(scene, BurstFx),
+                BurstFx, root.transform, true);
             if (burst != null)
             {
                 burst.transform.localPosition = Vector3.up * 0.5f;
@@ -1306,7 +1306,7 @@ namespace StaffWhirls
             light.shadows = LightShadows.None;
             lightGo.AddComponent<LightPulse>().Duration = 0.35f;
             CopySound(Find(scene, "sfx_staffthunderblood_thunder"), "sfx_staffthunderblood_thunder", root.transform, 0.55f);
-            CopySound(Find(scene, "fx_redlightning_burst"), "sfx", root.transform, 0.8f);
+            CopySound(Find(scene, BurstFx), "sfx", root.transform, 0.8f);
             var timeout = root.AddComponent<TimedDestruction>();
             timeout.m_timeout = 4f;
             timeout.m_triggerOnAwake = true;
@@ -1357,7 +1357,7 @@ namespace StaffWhirls
             a.m_attachToCaster = false;
             a.m_skill = Skills.SkillType.ElementalMagic;
             a.m_canRaiseSkill = false;
-            a.m_radius = 3f;
+            a.m_radius = StrikeRadius;
             a.m_activationDelay = 0f;
             a.m_ttl = 1.2f;
             a.m_ttlMax = 0f;
@@ -1464,7 +1464,7 @@ namespace StaffWhirls
             CloudLayer(scene, ThunderDonor, "Clouds", deck.transform,
                 new Color(0.30f, 0.07f, 0.10f, 0.7f), 10f, new Vector2(4f, 6f), new Vector2(2f, 3f), 4f, -0.3f);
             deck.AddComponent<EmitFor>().Seconds = StormLife;
-            var lightning = CopyPart(Find(scene, "fx_redlightning_burst"),
+            var lightning = CopyPart(Find(scene, BurstFx),
                 "Lightning", deck.transform, false);
             var arcs = lightning?.GetComponent<ParticleSystem>();
             if (arcs != null)
