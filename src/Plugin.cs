@@ -595,9 +595,9 @@ namespace StaffWhirls
                 return;
             // Only a whirl continues past the radius reset to spawn a field. A field returns
             // early, so a field never spawns another field.
-            var ground = name.StartsWith(element.FieldName, StringComparison.Ordinal);
+            var field = name.StartsWith(element.FieldName, StringComparison.Ordinal);
             var primary = PrimaryDamage(item);
-            aoe.m_damage = Damage(primary, element.Kind, ground);
+            aoe.m_damage = Damage(primary, element.Kind, field);
             aoe.m_skill = Skills.SkillType.ElementalMagic;
             // If anything changed the radius before this postfix, particle systems with no
             // particle-system ancestor below the Aoe root are scaled by the inverse ratio, and
@@ -615,7 +615,7 @@ namespace StaffWhirls
                         particles.transform.localScale /= radiusRatio;
                 }
             aoe.m_radius = Radius;
-            if (ground)
+            if (field)
                 return;
 
             // The whirl is moved to the ground under the caster. The ZDO position is updated as
@@ -1450,7 +1450,6 @@ namespace StaffWhirls
                 return null;
             // Only position is synced. Rotation stays identity.
             var sync = root.GetComponent<ZSyncTransform>() ?? root.AddComponent<ZSyncTransform>();
-            // Sync position only.
             sync.m_syncPosition = true;
             sync.m_syncRotation = false;
             var deck = new GameObject("cloud_deck");
@@ -1493,11 +1492,11 @@ namespace StaffWhirls
             flicker.Radius = StormRadius;
             flicker.Until = StormLife;
             var weapon = Find(scene, "AtgeirIron");
-            var ring = weapon?.GetComponentsInChildren<MeleeWeaponTrail>(true).FirstOrDefault();
-            if (ring != null)
+            var trail = weapon?.GetComponentsInChildren<MeleeWeaponTrail>(true).FirstOrDefault();
+            if (trail != null)
             {
                 var reach = root.AddComponent<ReachRing>();
-                reach.Material = TrailMaterial(ring);
+                reach.Material = TrailMaterial(trail);
                 var red = BloodRed;
                 red.a = 0.30f * Brightness;
                 reach.Color = red;
