@@ -55,7 +55,6 @@ public sealed class PluginTests : IDisposable
 
     private static string[] Statuses(Character c) => c.GetSEMan().GetStatusEffects().Select(s => s.name).ToArray();
 
-    // Job 1
     [Fact]
     public void Load_BindsFourSettingsPatchesAndSubscribesToJotunnEvents()
     {
@@ -72,7 +71,6 @@ public sealed class PluginTests : IDisposable
         Assert.Equal("StaffWhirls_fire_whirl", Secondary("StaffFireball").m_spawnOnTrigger.name);
     }
 
-    // Job 2
     [Fact]
     public void WorldReady_BuildsRegisteredAoesSlowsAndSpinSecondaries()
     {
@@ -92,7 +90,6 @@ public sealed class PluginTests : IDisposable
         Assert.All(new[] { "StaffFireball", "StaffIceShards", "StaffLightning", "StaffGreenRoots" }, s => Assert.Equal(1, Logged(s + ": primary per cast")));
     }
 
-    // Job 3
     [Fact]
     public void WhirlCast_HitsEnemiesInReachThreeTimesThenTheFieldEightTimesAndSlowsThem()
     {
@@ -109,7 +106,6 @@ public sealed class PluginTests : IDisposable
         Assert.Empty(Live("StaffWhirls_"));
     }
 
-    // Job 4
     [Fact]
     public void ThunderStorm_BoltsEverySecondForTenSecondsAtSeventyFivePercentAfterStatusModifiers()
     {
@@ -143,7 +139,6 @@ public sealed class PluginTests : IDisposable
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<ThunderStorm>());
     }
 
-    // Job 5
     [Fact]
     public void Visuals_SettingsFileSwitchesRingTrailAndBurstAndScalesBrightness()
     {
@@ -167,7 +162,6 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(2f, whirl.transform.Find("local_element_effects/low_flames").GetComponent<ParticleSystem>().main.startColor.color.a);
     }
 
-    // Job 6
     [Fact]
     public void PassiveTree_ItsStaffGetsTheWhirlAndItsOwnSecondaryIsKept()
     {
@@ -179,7 +173,6 @@ public sealed class PluginTests : IDisposable
         Assert.Single(Live("StaffWhirls_frost_whirl"));
     }
 
-    // Job 7
     [Fact]
     public void Unload_RemovesPatchesSoACastIsTheGamesOwn()
     {
@@ -193,7 +186,6 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(5000f, _near.m_health);
     }
 
-    // Job 8
     [Fact]
     public void MissingContent_IsWarnedOncePerKeyAndTheRestIsBuilt()
     {
